@@ -79,10 +79,10 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
         Card("Certificate for Remote Desktop",
             "When people connect by name (for example through the RD Gateway), Remote Desktop must show a certificate the client PC trusts for that name, or the connection is refused. " +
             "Pick one way:",
-            BulletList(
+            MarkedList(new[] {
                 "Client PCs without internet: click Create certificate, then install the saved .cer file once on each client PC.",
-                "Company certificate: click Choose company certificate and select a .pem file (with its private key) or a .pfx file. The client PCs must be able to check it online."),
-            Button("Create certificate", CreateOwnCertificate, true),
+                "Company certificate: click Choose company certificate and select a .pem file (with its private key) or a .pfx file. The client PCs must be able to check it online." }, false, Ui.Muted),
+            createButton = Button("Create certificate", CreateOwnCertificate, true),
             Button("Save certificate for clients…", SaveCertificateForClients),
             Button("Choose company certificate…", UseCompanyCertificate),
             Button("Use Windows' own certificate", async () => {
@@ -192,9 +192,9 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
 
         Card("Help from support",
             "Create a support file and send it to support@vendor.example. It collects OT Cred's logs, status, settings and recent service events for this computer in one .zip file. It never contains passwords, keys or device tokens.",
-            Button("Create support file…", CreateSupportFile, true, "\uE74E"),
+            Button("Create support file…", CollectSupport, true, "\uE74E"),
             Button("Show service events", async () => {
-                try { await RunScript("-ShowEvents"); }
+                try { Append(string.Join(Environment.NewLine, await Task.Run(() => ServiceEvents(50)))); ShowDetails(true); }
                 catch { Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RaldeDex", "Logs")); }
             }),
             Button("Open log folder", () => Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RaldeDex", "Logs"))),
@@ -427,7 +427,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
     // no portal contact ("next settings save" means next time the agent configures firewall rules).
     async Task ShowGatewayStatus() {
         rdgStatus.Text = demo ? "Now: sign-in through the RD Gateway for " + BuildPackage.DemoGateway + "." : "Checking…";
-        rdgStatus.Text = await Task.Run(delegate() { try { return RdgAccess.Status(); } catch (Exception e) { return "Status unavailable: " + e.Message; } });
+        if (!demo) rdgStatus.Text = await Task.Run(delegate() { try { return RdgAccess.Status(); } catch (Exception e) { return "Status unavailable: " + e.Message; } });
         FitCards();
     }
 
@@ -470,7 +470,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
 
         List<string> names = RdpCertificate.GatewayNames();
         if (!names.Any(delegate(string n) { return cert.MatchesHostname(n); })) {
-            if (Confirm("The certificate does not match the RD Gateway name", "The certificate is for " + RdpCertificate.Names(cert) + ".\nThis computer's RD Gateway name is " + string.Join(" or ", names.ToArray()) + ".\n\nClient PCs that use the gateway refuse certificates that do not match it. Add the gateway name to the certificate's name (often called SAN) before you use it.\n\nUse it anyway for connections by IP address or by another name?", "Use anyway", true, "Change name…") != DialogResult.OK) return;
+            if (Confirm("The certificate does not match the RD Gateway name", "The certificate is for " + string.Join(", ", RdpCertificate.Names(cert)) + ".\nThis computer's RD Gateway name is " + string.Join(" or ", names.ToArray()) + ".\n\nClient PCs that use the gateway refuse certificates that do not match it. Add the gateway name to the certificate's name (often called SAN) before you use it.\n\nUse it anyway for connections by IP address or by another name?", "Use anyway", true, "Change name…") != DialogResult.OK) return;
         } else if (RdpCertificate.ClientSetupMayBeNeeded(cert) &&
                    Confirm("The client PCs might need setup", "The certificate was signed by " + cert.Issuer + ".\n\nClient PCs that do not have internet access cannot check it, so Remote Desktop refuses the connection with the message \"no valid certificates were available for peer validation\".\n\nUse 'Create certificate' instead; it has to be installed on each client PC only once.", "Use this certificate", false, "Cancel") != DialogResult.OK) return;
 
@@ -479,7 +479,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
         catch (Exception ex) { Tell(ex.Message); return; }
         ShowRdpCertificateStatus();
         if (restart) Restart("the company certificate for Remote Desktop is now in use");
-        else Confirm("Remote Desktop uses the company certificate now", "The certificate for " + RdpCertificate.Names(cert) + " was found on this computer.\nNo restart is needed, and people do not need to do anything.", "OK");
+        else Confirm("Remote Desktop uses the company certificate now", "The certificate for " + string.Join(", ", RdpCertificate.Names(cert)) + " was found on this computer.\nNo restart is needed, and people do not need to do anything.", "OK");
     }
 
     // Creates the certificate now. Minutes, so while it is being created the helper tile changes to
@@ -487,9 +487,8 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
     async void CreateOwnCertificate() {
         if (RdpCertificate.GatewayNames().Count == 0 &&
             Confirm("Add the RD Gateway address to the certificate?", "New Remote Desktop certificates use the gateway's name so that RD Gateway Manager's status light stays green. Without it the light turns orange and reads \"the certificate may not be trusted.\" (your working connections are unaffected).\n\nFind the gateway's name on the Start page of RD Gateway Manager (next to \"registered to\").", "Include it", false, "Skip") == DialogResult.OK) {
-            using (var dialog = new InputDialog("RD Gateway address", "Enter the name people use for the gateway, for example rdg.office.example.com. A computer name remains as a second name.", "")) {
-                if (dialog.ShowDialog(this) == DialogResult.OK && dialog.Value.Trim().Length > 0) RdpCertificate.SetGatewayNames(dialog.Value.Trim());
-            }
+            string value = Ask("RD Gateway address", "Enter the name people use for the gateway, for example rdg.office.example.com. A computer name remains as a second name.", "", false);
+            if (value != null && value.Trim().Length > 0) RdpCertificate.SetGatewayNames(value.Trim());
         }
 
         string message = "This computer's own name (" + Environment.MachineName + (RdpCertificate.GatewayNames().Count == 0 ? "" : " and " + string.Join(" and ", RdpCertificate.GatewayNames().ToArray())) + ") is added as a name on the certificate. Remote Desktop uses a certificate like this whenever one is present, and nothing else usually has one.\n\nWith a domain, to set this up for all client PCs, you only need to:\n• Export the public certificate (.cer) and install it on the client PCs\n  (Group Policy: Computer Configuration › Windows Settings › Security Settings › Public Key Policies › Trusted Root Certification Authorities. No firewall change needed.)\nAlso make sure the client PCs are allowed: Local Security Policy › Computer Configuration › Administrative Templates › Windows Components › Remote Desktop Services › Remote Desktop Connection Client › Specify SHA1 thumbprints of certificates representing trusted .rdp publishers (allow the certificate thumbprint). No firewall change is needed.";

@@ -13,6 +13,10 @@ internal static class RdpCertificate
 {
     const string ServerAuth = "1.3.6.1.5.5.7.3.1";
     public const string OwnFriendlyName = "OT Cred Remote Desktop";
+    public const int CreateValidYears = 5;
+    const string SettingsKey = @"SOFTWARE\RaldeDex";
+    static X509Certificate2Collection inspected;
+    static System.Threading.CancellationTokenSource creating;
     static string BackupPath
     {
         get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RaldeDex", "RdpCertificate-backup.json"); }
@@ -568,6 +572,123 @@ internal static class RdpCertificate
         {
             machineStore.Close();
         }
+    }
+
+    // The RD Gateway names new certificates carry, kept with OT Cred's settings.
+    public static List<string> GatewayNames()
+    {
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SettingsKey))
+        {
+            string[] names = key == null ? null : key.GetValue("RdpGatewayNames") as string[];
+            return names == null ? new List<string>() : names.ToList();
+        }
+    }
+
+    public static void SetGatewayNames(string text)
+    {
+        List<string> names = ParseNames(text);
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
+        {
+            key.SetValue("RdpGatewayNames", names.ToArray(), RegistryValueKind.MultiString);
+        }
+    }
+
+    public static string Thumbprint()
+    {
+        return CurrentThumbprint();
+    }
+
+    // Loads and checks a company certificate file; returns the certificate with the key.
+    public static X509Certificate2 Inspect(string file)
+    {
+        X509Certificate2Collection bundle = Load(file, null, null);
+        CheckChain(bundle);
+        inspected = bundle;
+        return bundle[0];
+    }
+
+    // Client PCs check revocation online when the certificate names a CRL or an OCSP address.
+    public static bool ClientSetupMayBeNeeded(X509Certificate2 cert)
+    {
+        foreach (X509Extension extension in cert.Extensions)
+        {
+            if (extension.Oid.Value == "2.5.29.31" ||
+                (extension.Oid.Value == "1.3.6.1.5.5.7.1.1" && extension.Format(false).IndexOf("OCSP", StringComparison.OrdinalIgnoreCase) >= 0))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    // Uses the certificate (with the chain it came with) for Remote Desktop; no restart is needed.
+    public static bool ApplyCertificate(X509Certificate2 cert)
+    {
+        X509Certificate2Collection bundle = inspected != null && inspected[0].Thumbprint == cert.Thumbprint ? inspected : new X509Certificate2Collection(cert);
+        Use(bundle, delegate(string line) { });
+        return false;
+    }
+
+    public static bool UseWindowsGenerated()
+    {
+        Restore();
+        return false;
+    }
+
+    public static bool Locked
+    {
+        get { return creating != null; }
+    }
+
+    public static System.Threading.CancellationTokenSource Begin()
+    {
+        creating = new System.Threading.CancellationTokenSource();
+        return creating;
+    }
+
+    public static void End()
+    {
+        if (creating != null)
+        {
+            creating.Dispose();
+            creating = null;
+        }
+    }
+
+    // Creates OT Cred's own certificate for this computer's names, the gateway names and its IPv4
+    // addresses, and binds it.
+    public static bool CreateOwnAndApply(IList<string> names, DateTime notAfter, Action<long, long> progress)
+    {
+        List<string> all = (names ?? SuggestedNames()).ToList();
+        foreach (string gateway in GatewayNames())
+        {
+            if (!all.Any(x => string.Equals(x, gateway, StringComparison.OrdinalIgnoreCase)))
+            {
+                all.Insert(0, gateway);
+            }
+        }
+        CreateOwn(all, LocalIPv4(), delegate(string line) { });
+        return false;
+    }
+
+    // Whether the certificate is valid for the host name; "*.example.com" stands for one label.
+    public static bool MatchesHostname(this X509Certificate2 cert, string name)
+    {
+        string host = (name ?? "").Trim().TrimEnd('.');
+        foreach (string pattern in Names(cert))
+        {
+            if (string.Equals(pattern, host, StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+            int dot = host.IndexOf('.');
+            if (pattern.StartsWith("*.") && dot > 0 &&
+                string.Equals(pattern.Substring(1), host.Substring(dot), StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     // .NET cannot import PEM key files, so PKCS#1 and SEC1 keys are wrapped as PKCS#8 first.

@@ -99,12 +99,12 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
 
     private async void OnStartService1(object sender, EventArgs e)
     {
-        await Service("Start");
+        await Go("Start");
     }
 
     private async void OnRestartService(object sender, EventArgs e)
     {
-        await Service("Restart");
+        await Go("Restart");
     }
 
     private async void OnOwnerQr1(object sender, EventArgs e)
@@ -134,7 +134,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
 
     private async void OnStartService2(object sender, EventArgs e)
     {
-        await Service("Start");
+        await Go("Start");
     }
 
     private async void OnReenroll2(object sender, EventArgs e)

@@ -1,3 +1,4 @@
+using SyvaNo.next;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -100,7 +101,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
     {
         string heading, body;
         Split(text, out heading, out body);
-        return UiDialog.Show(this, heading, body, danger ? UiDialog.Tone.Warning : UiDialog.Tone.Question, okText, "Cancel");
+        return UiDialog.Show(this, heading, body, danger ? UiDialog.Tone.Danger : UiDialog.Tone.Question, okText, "Cancel");
     }
 
     private void Tell(string text)
@@ -257,83 +258,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
 
     private Task Agent(string title, string args)
     {
-        return Work(title, async delegate { await ProcessCommand(agentExe.Text, args); });
-    }
-
-    private async Task ConfirmReenroll()
-    {
-        if (!Confirm("Reset this computer's device identity and connect it again?\n\nCancel keeps the current identity; if the account is disabled, access will remain denied instead.", "Re-enroll"))
-        {
-            throw new InvalidOperationException("Re-enrollment was cancelled");
-        }
-        await ReenrollDevice();
-    }
-
-    /// <summary>Stop, replace, and start the service around explicit re-enrollment.</summary>
-    private static async Task ReenrollmentWorkflow(Func<Task> stop, Func<Task> enroll, Func<Task> start, Func<Task> owner)
-    {
-        try
-        {
-            await stop();
-            await enroll();
-        }
-        catch (Exception error)
-        {
-            try { await start(); }
-            catch (Exception startError) { throw new AggregateException(error, startError); }
-            try { await owner(); }
-            catch (Exception statusError) { throw new AggregateException(error, statusError); }
-            throw;
-        }
-        try
-        {
-            await start();
-            await owner();
-        }
-        catch (Exception error)
-        {
-            try { await owner(); }
-            catch (Exception statusError) { throw new AggregateException(error, statusError); }
-            throw;
-        }
-    }
-
-    private async Task ReenrollDevice()
-    {
-        await ReenrollmentWorkflow(
-            async delegate { await Service("Stop"); },
-            ReenrollCore,
-            async delegate { await Service("Start"); },
-            async delegate { await RefreshStatus(); });
-    }
-
-    private async Task ReenrollCore()
-    {
-        Append("Resetting the local device identity for re-enrollment");
-        await Task.Run(delegate
-        {
-            string path = Path.Combine(dataRoot, "device.dat");
-            if (File.Exists(path))
-            {
-                string deleted = Path.Combine(dataRoot, "device.dat.deleted-" + DateTimeOffset.Now.ToUnixTimeSeconds().ToString());
-                Directory.CreateDirectory(dataRoot);
-                File.Move(path, deleted);
-            }
-            Directory.CreateDirectory(Path.Combine(dataRoot, "inbox"));
-            Directory.CreateDirectory(Path.Combine(dataRoot, "done"));
-            Directory.CreateDirectory(Path.Combine(dataRoot, "error"));
-            // Clear stale sync timestamps but preserve automatic-update preferences.
-            string policyPath = Path.Combine(dataRoot, "deployment-policy.dat");
-            if (File.Exists(policyPath))
-            {
-                DeploymentPolicy policy = DeploymentPolicy.Load(policyPath);
-                policy.lastAutomaticCheckAt = 0;
-                policy.automaticCheckSuccessCount = 0;
-                policy.lastAutomaticUpdateAt = 0;
-                File.WriteAllBytes(policyPath, policy.Protect());
-            }
-        });
-        await ProcessCommand(agentExe.Text, "--enroll --api " + Quote(api.Text) + (forceAuth.Checked ? " --force-auth" : ""));
+        return Work(title, async delegate { await ProcessCommand(Path.Combine(package, "RaldeDexWindowsAgent.exe"), args); });
     }
 
     private async Task InstallAgent()
@@ -398,7 +323,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
         using (Reading())
         try
         {
-            string result = await ProcessCommand(agentExe.Text, "--inventory");
+            string result = await ProcessCommand(Path.Combine(package, "RaldeDexWindowsAgent.exe"), "--inventory");
             FillAccounts(result);
             command.Text = "Account list updated.";
             await RefreshStatus();
@@ -415,7 +340,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
     {
         try
         {
-            string result = await ProcessCommand(agentExe.Text, "--inventory");
+            string result = await ProcessCommand(Path.Combine(package, "RaldeDexWindowsAgent.exe"), "--inventory");
             FillAccounts(result);
         }
         catch (Exception error)
