@@ -376,8 +376,10 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
         if (demo) { snap = RaldeDexManager.DemoSnapshot(); ApplySnapshot(); SetActivity("Up to date (demo).", Ui.Green); return true; }
         if (busy) { SetActivity("Busy. Try again when the current step finishes.", Ui.Muted); return false; }
         Snapshot s = await Task.Run(delegate() { return Gather(updates); });
+        bool changed = snap == null || snap.Signature() != s.Signature();
         snap = s;
         ApplySnapshot();
+        if (changed) ShowPage(currentPage, true);
         SetActivity(announce ? (s.Ready ? "Up to date." : (s.TileInstalled && s.ServiceRunning && s.Enrollment == "active" ? "Restart Windows to finish setup." : "Setup is not finished yet. Use Set up.")) : (s.Ready ? "Ready for QR sign-in." : "Restart Windows or run Setup to finish."), s.Ready ? Ui.Green : Ui.Amber);
         return s.TileInstalled && s.ServiceRunning && s.Enrollment == "active";
     }
