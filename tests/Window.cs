@@ -50,11 +50,25 @@ internal sealed class Window
         answer.Start();
     }
 
-    // Runs a test's steps on a UI thread against a new window, as Program.Main runs it, and closes it afterwards.
+    // One UI thread runs every test's window in turn, as Program.Main runs it.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> jobs = StartUiThread();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    {
+        System.Collections.Concurrent.BlockingCollection<Action> queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+        Thread thread = new Thread(delegate() { foreach (Action job in queue.GetConsumingEnumerable()) job(); });
+        thread.IsBackground = true;
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return queue;
+    }
+
+    // Runs a test's steps against a new window and closes it afterwards.
     public static void Run(Func<Window, Task> steps, bool demo = false)
     {
         Exception failure = null;
-        Thread thread = new Thread(delegate()
+        ManualResetEvent done = new ManualResetEvent(false);
+        jobs.Add(delegate()
         {
             RaldeDexManager form = new RaldeDexManager(demo);
             Window window = new Window(form);
@@ -71,10 +85,10 @@ internal sealed class Window
                 form.Close();
             };
             Application.Run(form);
+            form.Dispose();
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!thread.Join(TimeSpan.FromMinutes(2))) throw new TimeoutException("The window did not finish.");
+        if (!done.WaitOne(TimeSpan.FromMinutes(2))) throw new TimeoutException("The window did not finish.");
         if (failure != null) throw new Exception(failure.Message, failure);
     }
 
@@ -116,6 +130,40 @@ internal sealed class Window
             .First(m => m.Name == method && m.GetParameters().Length == args.Length);
         try { return info.Invoke(null, args); }
         catch (TargetInvocationException e) { throw e.InnerException; }
+    }
+
+    private static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RaldeDex");
+    public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+
+    // Runs the agent as Device Manager does, for a state set up before the window opens.
+    public static string Agent(string args)
+    {
+        using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(Folder, "RaldeDexWindowsAgent.exe"), args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+    }
+
+    // Sets a value of the agent's state file, as a tester does for what only the server knows.
+    public static void Edit(string name, object value)
+    {
+        System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer();
+        string file = Path.Combine(Data, "agent-state.json");
+        Dictionary<string, object> state = File.Exists(file) ? (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(file)) : new Dictionary<string, object>();
+        state[name] = value;
+        Directory.CreateDirectory(Data);
+        File.WriteAllText(file, json.Serialize(state));
+    }
+
+    // A computer that is set up: agent and service installed and running, enrolled, tile installed.
+    public static void Ready()
+    {
+        Agent("--package-self-update " + Folder);
+        using (ServiceController service = new ServiceController("RaldeDexAgent")) service.Start();
+        Agent("--owner-qr");
+        Agent("--package-install " + Folder);
     }
 
     public Snapshot Snap { get { return Get<Snapshot>("snap"); } }
