@@ -166,7 +166,7 @@ public class JobTests
             await w.Click("Restart service");
             await w.Until(() => w.Text("activity") == "Ready for QR sign-in.");
             await w.Click("Show service events");
-            Assert.Contains("[Information] The owner root approved device", w.Details);
+            await w.Until(() => w.Details.Contains("[Information] The owner root approved device"));
         });
     }
 
