@@ -170,8 +170,9 @@ internal sealed class Window
 
     public async Task Page(string title)
     {
-        Get<Dictionary<string, NavItem>>("nav")[title].GetType();
-        Call("ShowPage", title);
+        NavItem item = Get<Dictionary<string, NavItem>>("nav")[title];
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(item, new object[] { EventArgs.Empty });
+        Assert.Equal(title, Get<string>("currentPage"));
         await Task.Delay(10);
     }
 
@@ -189,8 +190,6 @@ internal sealed class Window
     {
         Button target = All().OfType<Button>().FirstOrDefault(b => b.Text == button);
         Assert.True(target != null, "No button " + button + " on " + Get<string>("currentPage"));
-        string before = Text("command");
-        int count = Dialogs.Count;
         target.PerformClick();
         await Task.Delay(100);
         await Until(() => !Get<bool>("busy") && !Form.UseWaitCursor);
