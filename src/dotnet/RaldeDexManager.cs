@@ -522,7 +522,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
             else { Tell(ex is OperationCanceledException ? "Creating the certificate was taken off at your request." : ex.Message); }
         } finally {
             RdpCertificate.End();
-            working(createButton, 0, 0);
+            ShowPage(currentPage, true);
         }
     }
 
