@@ -15,7 +15,6 @@ internal sealed class Window
     public readonly RaldeDexManager Form;
     public readonly List<string> Dialogs = new List<string>();
     private readonly System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 50 };
-    public bool Accept = true;
 
     static Window()
     {
@@ -37,14 +36,14 @@ internal sealed class Window
     private Window(RaldeDexManager form)
     {
         Form = form;
-        // Closes each dialog the window opens, noting its heading.
+        // Accepts each dialog the window opens, noting its heading.
         answer.Tick += delegate
         {
             foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (open == Form || !open.Visible || open.Modal == false) continue;
                 Dialogs.Add(open.AccessibleName ?? open.Text);
-                open.DialogResult = Accept ? DialogResult.OK : DialogResult.Cancel;
+                open.DialogResult = DialogResult.OK;
             }
         };
         answer.Start();
@@ -119,16 +118,19 @@ internal sealed class Window
 
     public object Call(string method, params object[] args)
     {
-        MethodInfo info = typeof(RaldeDexManager).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
-            .First(m => m.Name == method && m.GetParameters().Length == args.Length);
-        return info.Invoke(info.IsStatic ? null : Form, args);
+        return Invoke(Form, method, args);
     }
 
     public static object Static(string method, params object[] args)
     {
-        MethodInfo info = typeof(RaldeDexManager).GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+        return Invoke(null, method, args);
+    }
+
+    private static object Invoke(object target, string method, object[] args)
+    {
+        MethodInfo info = typeof(RaldeDexManager).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
             .First(m => m.Name == method && m.GetParameters().Length == args.Length);
-        try { return info.Invoke(null, args); }
+        try { return info.Invoke(info.IsStatic ? null : target, args); }
         catch (TargetInvocationException e) { throw e.InnerException; }
     }
 
