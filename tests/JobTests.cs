@@ -144,6 +144,9 @@ public class JobTests
             Assert.True(w.Shows("An update is available"));
             await w.Click("Install update now");
             Assert.Contains("OT Cred 1.2.0.0 installed.", w.Details);
+            await w.Until(() => w.Snap.Installed == "1.2.0.0" && w.Shows("OT Cred is up to date"));
+            await (Task<bool>)w.Call("RefreshStatus", false, false);
+            Assert.True(w.Snap.Installed == "1.2.0.0" && w.Shows("OT Cred is up to date"));
             await w.Click("Turn automatic updates off");
             await w.Until(() => w.Snap.AutoUpdate == false && w.Shows("Off"));
             await w.Click("Turn automatic updates on");

@@ -126,6 +126,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
                 DialogResult c = Confirm("Install the OT Cred update now?", "The update is downloaded and verified, then installed. This takes a few seconds and the sign-in tile is unavailable during it.", "Install", false);
                 if (c != DialogResult.OK) return;
                 await Run(package, "install", "OT Cred update installed. Reopening status…", false);
+                await RefreshStatus(false, true);
                 SetActivity("Install an update yourself with install.bat from a new package (or turn automatic updates back on).", Ui.Amber);
             }, pending),
             Button("Check for updates", async () => {
@@ -376,6 +377,8 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
         if (demo) { snap = RaldeDexManager.DemoSnapshot(); ApplySnapshot(); SetActivity("Up to date (demo).", Ui.Green); return true; }
         if (busy) { SetActivity("Busy. Try again when the current step finishes.", Ui.Muted); return false; }
         Snapshot s = await Task.Run(delegate() { return Gather(updates); });
+        // Versions not read this time: the ones last read stay.
+        if (!updates && snap != null) { s.Installed = snap.Installed; s.Latest = snap.Latest; s.UpdateAvailable = snap.UpdateAvailable; s.AutoUpdate = snap.AutoUpdate; s.UpdateDetail = snap.UpdateDetail; }
         bool changed = snap == null || snap.Signature() != s.Signature();
         snap = s;
         ApplySnapshot();
