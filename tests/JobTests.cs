@@ -87,7 +87,12 @@ public class JobTests
             Assert.Contains("The saved Windows password for root is forgotten.", w.Details);
             await w.Click("Check account");
             Assert.Contains("Saved Windows password: no", w.Details);
-            w.Get<ComboBox>("account").Items.Clear();
+            ComboBox box = w.Get<ComboBox>("account");
+            w.Call("FillAccounts", "[{\"username\":\"root\"},{\"username\":\"guest\"}]");
+            box.SelectedIndex = 1;
+            w.Call("ShowPage", "Windows accounts", true);
+            Assert.Equal("guest", box.SelectedItem);
+            box.Items.Clear();
             await w.Click("Check account");
             Assert.Equal("Choose an account first.", w.Dialogs.Last());
         });
