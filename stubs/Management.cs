@@ -18,12 +18,19 @@ internal sealed class ManagementObjectSearcher : IDisposable
         this.query = query;
     }
 
-    public IEnumerable<ManagementObject> Get()
+    public ManagementObjectCollection Get()
     {
+        ManagementObjectCollection found = new ManagementObjectCollection();
         if (query.IndexOf("Win32_TSGeneralSetting", StringComparison.OrdinalIgnoreCase) >= 0 && query.IndexOf("'RDP-Tcp'", StringComparison.OrdinalIgnoreCase) >= 0)
-            yield return new ManagementObject();
+            found.Add(new ManagementObject());
+        return found;
     }
 
+    public void Dispose() { }
+}
+
+internal sealed class ManagementObjectCollection : List<ManagementObject>, IDisposable
+{
     public void Dispose() { }
 }
 

@@ -45,6 +45,11 @@ public class JobTests
             Assert.True(w.Snap.Ready);
             await w.Click("Link status");
             Assert.Contains("\"enrollmentStatus\":\"active\"", w.Details);
+            Window.Edit("revoked", true);
+            await w.Click("Show owner QR");
+            Assert.Equal("Owner QR failed", w.Dialogs.Last());
+            Assert.Contains("OT Cred: Device revoked.", w.Messages.Last());
+            Assert.EndsWith("Go to Set up › Enroll this computer again.", w.Messages.Last());
             string before = w.Snap.DeviceId;
             await w.Click("Enroll this computer again");
             Assert.StartsWith("Reset this computer's device identity", w.Dialogs.Last());

@@ -14,6 +14,7 @@ internal sealed class Window
 {
     public readonly RaldeDexManager Form;
     public readonly List<string> Dialogs = new List<string>();
+    public readonly List<string> Messages = new List<string>();
     private readonly System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 50 };
 
     static Window()
@@ -36,13 +37,14 @@ internal sealed class Window
     private Window(RaldeDexManager form)
     {
         Form = form;
-        // Accepts each dialog the window opens, noting its heading.
+        // Accepts each dialog the window opens, noting its heading and its message.
         answer.Tick += delegate
         {
             foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (open == Form || !open.Visible || open.Modal == false) continue;
                 Dialogs.Add(open.AccessibleName ?? open.Text);
+                Messages.Add(open.AccessibleDescription);
                 open.DialogResult = DialogResult.OK;
             }
         };

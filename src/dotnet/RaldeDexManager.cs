@@ -62,7 +62,8 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
                 if (WindowsUsers.PasswordlessClassicLogon()) { Tell("Turn OT Cred sign-in on for this computer first\n\nOverview › Set up › Use this during sign-in."); return; }
                 if (IncompleteEnrollment() || !Ready()) { Tell("Finish OT Cred setup first\n\nEvery line on Overview needs to be green: restart Windows, enroll the computer, ask an administrator to assign it."); return; }
                 bool restart;
-                try { restart = await Task.Run(() => RdgAccess.Enable(gatewayIps.Text, recoveryIps.Text)); } catch (Exception ex) { Tell(ex.Message); return; }
+                string gateway = gatewayIps.Text, recovery = recoveryIps.Text;
+                try { restart = await Task.Run(() => RdgAccess.Enable(gateway, recovery)); } catch (Exception ex) { Tell(ex.Message); return; }
                 await ShowGatewayStatus();
                 if (restart) Restart("access through the RD Gateway is now on");
             }, true),
@@ -316,8 +317,9 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
                 };
                 p.Start();
                 Task<string> err = p.StandardError.ReadToEndAsync();
-                stdout = p.StandardOutput.ReadToEnd();
+                Task<string> output = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(30000)) { try { p.Kill(); } catch (Exception) { } return -1; }
+                stdout = output.Result;
                 if (p.ExitCode != 0) stdout = stdout + err.Result;
                 return p.ExitCode;
             }

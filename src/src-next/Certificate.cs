@@ -528,8 +528,9 @@ internal static class RdpCertificate
     static ManagementObject Listener()
     {
         using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2\TerminalServices", "SELECT * FROM Win32_TSGeneralSetting WHERE TerminalName='RDP-Tcp'"))
+        using (ManagementObjectCollection found = searcher.Get())
         {
-            foreach (ManagementObject listener in searcher.Get())
+            foreach (ManagementObject listener in found)
             {
                 return listener;
             }

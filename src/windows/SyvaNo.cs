@@ -245,7 +245,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
             }
             if (process.ExitCode != 0)
             {
-                throw new InvalidOperationException("RaldeDexAgent.exe exited with code " + process.ExitCode);
+                throw new InvalidOperationException(("RaldeDexAgent.exe exited with code " + process.ExitCode + Environment.NewLine + text).Trim());
             }
             return text;
         }
@@ -383,10 +383,11 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
             try
             {
                 string summary = "";
+                string details = output.Text;
                 await Task.Run(delegate
                 {
                     string path = Path.Combine(dataRoot, "RaldeDex-support-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");
-                    summary = BuildSupportFile(path, output.Text);
+                    summary = BuildSupportFile(path, details);
                 });
                 Append(summary);
                 command.Text = "Support file created.";
