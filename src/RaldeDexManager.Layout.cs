@@ -1,4 +1,4 @@
-using SyvaNo.next;
+using SyvaNo;
 // OT Cred Windows Manager: the full Windows configuration manager for one computer.
 //
 // The app is one window with a sidebar, a top bar and full-width rows ("cards") listed top to

@@ -1,4 +1,4 @@
-using SyvaNo.next;
+using SyvaNo;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
