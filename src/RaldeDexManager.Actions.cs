@@ -9,7 +9,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
         await InstallSignIn();
     }
 
-    async void InstallOrUninstallAgent()
+    async void InstallAgentClick()
     {
         await InstallAgent();
     }

@@ -92,58 +92,33 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
         }
     }
 
-    private async void OnInstallAgent1(object sender, EventArgs e)
+    private async void OnInstallAgent(object sender, EventArgs e)
     {
         await InstallAgent();
     }
 
-    private async void OnStartService1(object sender, EventArgs e)
+    private async void OnStartService(object sender, EventArgs e)
     {
-        await Go("Start");
+        await ControlService("Start");
     }
 
     private async void OnRestartService(object sender, EventArgs e)
     {
-        await Go("Restart");
+        await ControlService("Restart");
     }
 
-    private async void OnOwnerQr1(object sender, EventArgs e)
+    private async void OnOwnerQr(object sender, EventArgs e)
     {
         await Agent("Owner QR", "--owner-qr");
     }
 
-    private async void OnReenroll1(object sender, EventArgs e)
+    private async void OnReenroll(object sender, EventArgs e)
     {
         await ConfirmReenroll();
-    }
-
-    private async void OnOwnerQr2(object sender, EventArgs e)
-    {
-        await Agent("Owner QR", "--owner-qr");
     }
 
     private async void OnInstallSignIn(object sender, EventArgs e)
     {
         await InstallSignIn();
-    }
-
-    private async void OnInstallAgent2(object sender, EventArgs e)
-    {
-        await InstallAgent();
-    }
-
-    private async void OnStartService2(object sender, EventArgs e)
-    {
-        await Go("Start");
-    }
-
-    private async void OnReenroll2(object sender, EventArgs e)
-    {
-        await ConfirmReenroll();
-    }
-
-    private async void OnOwnerQr3(object sender, EventArgs e)
-    {
-        await Agent("Owner QR", "--owner-qr");
     }
 }

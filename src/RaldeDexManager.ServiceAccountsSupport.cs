@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 internal sealed partial class RaldeDexManager : Form, IMessageFilter {
-	private async Task Go(string action) { await Work(action + " OT Cred service", async delegate { await Task.Run(delegate { using (ServiceController c=new ServiceController("RaldeDexAgent")) { if (action!="Start" && c.Status!=ServiceControllerStatus.Stopped) {c.Stop(); c.WaitForStatus(ServiceControllerStatus.Stopped,TimeSpan.FromSeconds(30));} c.Refresh(); if (action!="Stop" && c.Status!=ServiceControllerStatus.Running) {c.Start(); c.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(30));}}}); }); }
+	private async Task ControlService(string action) { await Work(action + " OT Cred service", async delegate { await Task.Run(delegate { using (ServiceController c=new ServiceController("RaldeDexAgent")) { if (action!="Start" && c.Status!=ServiceControllerStatus.Stopped) {c.Stop(); c.WaitForStatus(ServiceControllerStatus.Stopped,TimeSpan.FromSeconds(30));} c.Refresh(); if (action!="Stop" && c.Status!=ServiceControllerStatus.Running) {c.Start(); c.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(30));}}}); }); }
 	private async Task Inventory() { string text=await ProcessCommand(Path.Combine(package,"RaldeDexWindowsAgent.exe"),"--inventory"); FillAccounts(text); Append(account.Items.Count+" account(s) found."); }
 
 	private async Task RefreshWindowsAccounts() {
