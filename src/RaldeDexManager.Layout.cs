@@ -263,7 +263,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
                 }
             }
         });
-        addLink("Save…", SaveActivity);
+        addLink("Save…", SaveDetails);
         addLink("Clear", delegate { output.Clear(); });
         addLink("Hide", delegate { ShowDetails(false); });
 

@@ -240,7 +240,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
             if (code == 0) {
                 var status = SafeParse(json, stdout);
                 object v;
-                string e = status != null && status.TryGetValue("enrollmentStatus", out v) && v != null ? v.ToString() : "";
+                string enrollment = status != null && status.TryGetValue("enrollmentStatus", out v) && v != null ? v.ToString() : "";
                 bool retired = status != null && status.TryGetValue("retired", out v) && true.Equals(v);
                 if (status != null && status.TryGetValue("deviceId", out v) && v != null) s.DeviceId = v.ToString();
                 if (status != null && status.TryGetValue("ownerName", out v) && v != null) s.OwnerName = v.ToString();
@@ -252,9 +252,9 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
                     s.Enrollment = "reenroll";
                     s.EnrollmentDetail = "OT Cred retired this computer's enrollment (it was seen as a duplicate). It must be enrolled again.";
                 }
-                else if (e == "active") s.Enrollment = "active";
-                else if (e == "revoked") { s.Enrollment = "reenroll"; s.EnrollmentDetail = "This computer was removed from OT Cred (revoked in the portal). A removed computer cannot be restored; it must be enrolled again."; }
-                else s.Enrollment = e.Length == 0 ? "none" : "pending";
+                else if (enrollment == "active") s.Enrollment = "active";
+                else if (enrollment == "revoked") { s.Enrollment = "reenroll"; s.EnrollmentDetail = "This computer was removed from OT Cred (revoked in the portal). A removed computer cannot be restored; it must be enrolled again."; }
+                else s.Enrollment = enrollment.Length == 0 ? "none" : "pending";
             } else if (NeedsReenrollment(stdout)) {
                 s.Enrollment = "reenroll";
                 s.EnrollmentDetail = "This computer's identity changed (for example after cloning or new hardware). It must be enrolled again.";

@@ -78,11 +78,11 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
     private static void Split(string text, out string heading, out string body)
     {
         string value = (text ?? "").Trim();
-        int break_ = value.IndexOf("\n\n", StringComparison.Ordinal);
-        if (break_ > 0)
+        int paragraphBreak = value.IndexOf("\n\n", StringComparison.Ordinal);
+        if (paragraphBreak > 0)
         {
-            heading = value.Substring(0, break_).Trim();
-            body = value.Substring(break_ + 2).Trim();
+            heading = value.Substring(0, paragraphBreak).Trim();
+            body = value.Substring(paragraphBreak + 2).Trim();
         }
         else
         {
@@ -581,7 +581,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
         }
     }
 
-    private void SaveActivity()
+    private void SaveDetails()
     {
         using (SaveFileDialog dialog = new SaveFileDialog { Filter = "Text file|*.txt", FileName = "RaldeDex-details.txt" })
         {
