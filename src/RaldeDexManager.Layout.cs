@@ -621,7 +621,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
         }
 
         long packed = m.LParam.ToInt64();
-        Point screen = new Point((int)(short)(packed & 0xFFFF), (int)(short)((packed >> 16) & 0xFFFF));
+        Point screen = new Point((short)(packed & 0xFFFF), (short)((packed >> 16) & 0xFFFF));
         if (!viewport.RectangleToScreen(viewport.ClientRectangle).Contains(screen) || account.DroppedDown)
         {
             return false;
@@ -694,7 +694,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
 
     private static Label State(bool done, string doneText, string todoText)
     {
-        Label label = new Label
+        return new Label
         {
             Text = (done ? "✓  " : "•  ") + (done ? doneText : todoText),
             UseMnemonic = false,
@@ -704,7 +704,6 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
             Tag = "fill",
             Margin = Ui.P(0, 0, 0, 12),
         };
-        return label;
     }
 
     private void PageHeader(string title, string subtitle)

@@ -376,7 +376,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
     // Re-reads state and paints the page: header pill, Overview rows. Returns whether OT Cred is
     // set up. announce:true for Refresh (briefly confirms it ran). updates:true on the Updates page.
     async Task<bool> RefreshStatus(bool announce, bool updates) {
-        if (demo) { snap = RaldeDexManager.DemoSnapshot(); ApplySnapshot(); SetActivity("Up to date (demo).", Ui.Green); return true; }
+        if (demo) { snap = DemoSnapshot(); ApplySnapshot(); SetActivity("Up to date (demo).", Ui.Green); return true; }
         if (busy) { SetActivity("Busy. Try again when the current step finishes.", Ui.Muted); return false; }
         Snapshot s = await Task.Run(delegate() { return Gather(updates); });
         // Versions not read this time: the ones last read stay.

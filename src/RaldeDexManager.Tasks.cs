@@ -413,14 +413,13 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
         using (FileStream target = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite))
         using (ZipArchive zip = new ZipArchive(target, ZipArchiveMode.Create))
         {
-            Action<string, string> addText = null;
             Action<string, byte[]> addBytes = delegate(string name, byte[] data)
             {
                 ZipArchiveEntry entry = zip.CreateEntry(name, CompressionLevel.Optimal);
                 using (System.IO.Stream stream = entry.Open()) { stream.Write(data, 0, data.Length); }
                 files++;
             };
-            addText = delegate(string name, string text) { addBytes(name, new UTF8Encoding(false).GetBytes(text ?? "")); };
+            Action<string, string> addText = delegate(string name, string text) { addBytes(name, new UTF8Encoding(false).GetBytes(text ?? "")); };
 
             addText("README.txt", "OT Cred support file\r\nCreated: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + "\r\nComputer: " + Environment.MachineName + "\r\n\r\nstatus.json            enrollment status (no keys or tokens)\r\nupdates.json           installed and latest version\r\nrdp-gateway.json       RD Gateway sign-in settings\r\nwindows-accounts.json  local Windows accounts (names and SIDs)\r\nsystem.txt             Windows, OT Cred files, service, sign-in registration\r\nservice-events.txt     recent OT Cred service events\r\nlogs\\                   OT Cred logs of the last 14 days\r\ndevice-manager.txt     output shown in Device Manager's details\r\n");
 
@@ -496,7 +495,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
         add("Time zone", TimeZoneInfo.Local.DisplayName);
         add("Language", System.Globalization.CultureInfo.CurrentUICulture.Name);
         add("Display scale", ((int)Math.Round(Ui.K * 100)) + "%");
-        add("Theme", Ui.Mode.ToString());
+        add("Theme", Ui.Mode);
 
         string[] names = new[] {
             exe,

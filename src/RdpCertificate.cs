@@ -331,7 +331,7 @@ internal static class RdpCertificate
                 san.AddIpAddress(System.Net.IPAddress.Parse(address));
             }
             request.CertificateExtensions.Add(san.Build(false));
-            created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5));
+            created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(CreateValidYears));
         }
         created.FriendlyName = OwnFriendlyName;
         using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
@@ -511,7 +511,7 @@ internal static class RdpCertificate
             ECDsaCng ecdsa = c.GetECDsaPrivateKey() as ECDsaCng;
             if (ecdsa != null)
             {
-                keyFile = Path.Combine(machineKeys, "Keys", ((ECDsaCng)ecdsa).Key.UniqueName);
+                keyFile = Path.Combine(machineKeys, "Keys", ecdsa.Key.UniqueName);
             }
         }
         if (keyFile == null || !File.Exists(keyFile))
