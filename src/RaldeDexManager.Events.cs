@@ -58,7 +58,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
     {
         if (!this.IsDisposed && this.IsHandleCreated)
         {
-            this.BeginInvoke(new System.Action(ReTheme));
+            this.BeginInvoke(new Action(ReTheme));
         }
     }
 
@@ -69,7 +69,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter
 
     private async void OnAutoRefreshTick(object sender, EventArgs e)
     {
-        if (busy || !ContainsFocus || !(currentPage == "Overview") && !(currentPage == "Updates"))
+        if (busy || !ContainsFocus || currentPage != "Overview" && currentPage != "Updates")
         {
             return;
         }

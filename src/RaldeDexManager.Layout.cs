@@ -1,5 +1,5 @@
 using SyvaNo;
-// OT Cred Windows Manager: the full Windows configuration manager for one computer.
+// OT Cred Device Manager: the full Windows configuration manager for one computer.
 //
 // The app is one window with a sidebar, a top bar and full-width rows ("cards") listed top to
 // bottom in a scrolling content column. The content column scrolls itself (a container moved by
