@@ -124,8 +124,7 @@ internal sealed partial class RaldeDexManager : Form, IMessageFilter {
         Card(stripe, title, null,
             body, upToDate ? null : Button("Install update now", async () => {
                 if (demo) { Append("Demo mode: OT Cred would have installed the latest update."); return; }
-                DialogResult c = Confirm("Install the OT Cred update now?", "The update is downloaded and verified, then installed. This takes a few seconds and the sign-in tile is unavailable during it.", "Install", false);
-                if (c != DialogResult.OK) return;
+                if (Confirm("Install the OT Cred update now?", "The update is downloaded and verified, then installed. This takes a few seconds and the sign-in tile is unavailable during it.", "Install", false) != DialogResult.OK) return;
                 await Run(package, "install", "OT Cred update installed. Reopening status…", false);
                 await RefreshStatus(false, true);
                 SetActivity("Install an update yourself with install.bat from a new package (or turn automatic updates back on).", Ui.Amber);
